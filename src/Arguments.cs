@@ -18,10 +18,10 @@ namespace AutoDriveSort
         {
             this._OriginalArgs = args;
             this._Parameters = new StringDictionary();
-            // Only one or two leading dashes, or a colon at the very end, split a word. "-dir"
-            // gives {"", "dir"}, "--x:" gives {"", "x", ""}, and "C:\Saves" stays one part because
-            // its colon is not last.
-            Regex Splitter = new Regex(@"^-{1,2}|:$",
+            // Only one or two leading dashes, or a colon at the very end of a word that starts
+            // with a dash, split a word. "-dir" gives {"", "dir"}, "--x:" gives {"", "x", ""}, and
+            // "C:\Saves" and "C:" stay one part because they do not start with a dash.
+            Regex Splitter = new Regex(@"^-{1,2}|(?<=^-.*):$",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
             // Removes at most one quote at each end. The lazy group leaves the closing quote to
             // the optional match, so "'abc'" becomes abc.
