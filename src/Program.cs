@@ -185,12 +185,12 @@ namespace AutoDriveSort
                 }
 
                 // Same translation for the marker attributes on AutoDrive elements.
-                foreach (var courseplayCourse in xmlVehicleFile.Descendants("AutoDrive"))
+                foreach (var autoDrive in xmlVehicleFile.Descendants("AutoDrive"))
                 {
                     int markerPosition = 0;
                     foundAD = false;
 
-                    var park = courseplayCourse.Attribute("parkDestination");
+                    var park = autoDrive.Attribute("parkDestination");
                     if (park != null)
                     {
                         foundAD = translateBackDestination.TryGetValue(int.Parse(park.Value), out markerPosition);
@@ -199,7 +199,7 @@ namespace AutoDriveSort
                             park.Value = markerPosition.ToString();
                         }
                     }
-                    var firstmarker = courseplayCourse.Attribute("firstMarker");
+                    var firstmarker = autoDrive.Attribute("firstMarker");
                     if (firstmarker != null)
                     {
                         markerPosition = 0;
@@ -209,7 +209,7 @@ namespace AutoDriveSort
                             firstmarker.Value = markerPosition.ToString();
                         }
                     }
-                    var secondmarker = courseplayCourse.Attribute("secondMarker");
+                    var secondmarker = autoDrive.Attribute("secondMarker");
                     if (secondmarker != null)
                     {
                         markerPosition = 0;
@@ -374,11 +374,11 @@ namespace AutoDriveSort
                 }
             }
 
-            foreach (var vehicle in xmlVehicleFile.Descendants("AutoDrive"))
+            foreach (var autoDrive in xmlVehicleFile.Descendants("AutoDrive"))
             {
                 int markerPosition = 0;
 
-                var park = vehicle.Attribute("parkDestination");
+                var park = autoDrive.Attribute("parkDestination");
                 if (park != null)
                 {
                     var foundTranslation = translateBackDestination.TryGetValue(int.Parse(park.Value), out markerPosition);
@@ -387,7 +387,7 @@ namespace AutoDriveSort
                         park.Value = markerPosition.ToString();
                     }
                 }
-                var firstmarker = vehicle.Attribute("firstMarker");
+                var firstmarker = autoDrive.Attribute("firstMarker");
                 if (firstmarker != null)
                 {
                     markerPosition = 0;
@@ -397,7 +397,7 @@ namespace AutoDriveSort
                         firstmarker.Value = markerPosition.ToString();
                     }
                 }
-                var secondmarker = vehicle.Attribute("secondMarker");
+                var secondmarker = autoDrive.Attribute("secondMarker");
                 if (secondmarker != null)
                 {
                     markerPosition = 0;
